@@ -575,6 +575,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
 
             this.emailQueueTimer.Enabled = true;
             this.emailQueueTimer.Interval = 30000;
+            this.emailQueueTimer.Tick += new System.EventHandler(this.OnEmailQueueTimerElapsed);
 
             resources.ApplyResources(this.adxRibbonItem1, "adxRibbonItem1");
             this.adxRibbonItem1.Id = "adxRibbonItem_95ba1ba19a8c49b18f40e326d2ea36bc";
