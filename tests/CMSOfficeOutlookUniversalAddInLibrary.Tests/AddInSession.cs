@@ -50,7 +50,11 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
             Evolve.WriteConfiguration();
         }
 
-        public void Dispose() => host.Close();
+        public void Dispose()
+        {
+            AddinModule.AddinUnregister(typeof(AddinModule));
+            host.Close();
+        }
     }
 
     [CollectionDefinition("Evolve")]

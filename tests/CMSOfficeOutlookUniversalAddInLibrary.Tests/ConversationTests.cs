@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using AddinExpress.MSO;
@@ -84,6 +85,32 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
             {
                 fixture.SetSetting("cms.outlook.autofile.incoming", "true");
             }
+        }
+
+        [Fact]
+        public void SyncItemsRaisesNewMailOnlyForAnEntryIdItDoesNotHold()
+        {
+            var syncItems = new SyncItems();
+            var raised = new List<string>();
+            syncItems.NewMailReceived += (sender, item) => raised.Add(item.EntryID);
+            syncItems.Add(new SyncItem { EntryID = "A" });
+            syncItems.Add(new SyncItem { EntryID = "A" });
+            syncItems.Add(new SyncItem { EntryID = "B" });
+            syncItems.Remove("A");
+            syncItems.Add(new SyncItem { EntryID = "A" });
+
+            Assert.Equal(new[] { "A", "B", "A" }, raised);
+        }
+
+        [Fact]
+        public void ReadConversationIdsFindsEachDistinctWellFormedId()
+        {
+            var other = Guid.NewGuid();
+            var body = $"[EVOLVE:{EvolveFixture.SmithConversation}] > [EVOLVE:{other}] > [EVOLVE:{EvolveFixture.SmithConversation}] [EVOLVE:not-a-guid]";
+
+            Assert.Equal(new[] { EvolveFixture.SmithConversation, other }, MailItemUtil.ReadConversationIds(body));
+            Assert.Empty(MailItemUtil.ReadConversationIds(null));
+            Assert.Null(MailItemUtil.ReadConversationProperties(other));
         }
 
         [Fact]

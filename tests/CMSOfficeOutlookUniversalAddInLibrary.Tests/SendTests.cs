@@ -58,6 +58,26 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
         }
 
         [Fact]
+        public void SendAndFileWithNoMatterForTheAddressesAsksAndNoCancelsTheSend()
+        {
+            using (var session = new AddInSession())
+            {
+                var mail = session.Outlook.Compose("stranger@example.org", "Enquiry", "Hello.");
+                Assert.True(session.Module.Choose("Send and File", "Yes", ADXRibbons.msrOutlookMailCompose));
+                string message = null;
+                AddInSession.OnDialog(box =>
+                {
+                    message = AddInSession.MessageText(box);
+                    box.Controls.OfType<Button>().Single(b => b.Text.Replace("&", string.Empty) == "No").PerformClick();
+                });
+
+                Assert.False(session.Outlook.Send(mail));
+                Assert.Equal("Do you want to send this message without filing?", message);
+                Assert.Same(session.Outlook.DefaultFolder(Microsoft.Office.Interop.Outlook.OlDefaultFolders.olFolderDrafts), mail.Parent);
+            }
+        }
+
+        [Fact]
         public void EmailQueueStampsTheSentMailItNamesAndDeletesAFileWithoutReference()
         {
             using (var session = new AddInSession())
