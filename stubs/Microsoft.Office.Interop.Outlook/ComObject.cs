@@ -145,11 +145,6 @@ namespace Microsoft.Office.Interop.Outlook
                 return value == IntPtr.Zero ? null : Marshal.PtrToStringBSTR(value);
             }
 
-            if (type == typeof(bool))
-            {
-                return (value.ToInt64() & 0xFFFF) != 0;
-            }
-
             if (type == typeof(int) || type.IsEnum)
             {
                 return type.IsEnum ? Enum.ToObject(type, (int)value.ToInt64()) : (int)value.ToInt64();
@@ -204,16 +199,6 @@ namespace Microsoft.Office.Interop.Outlook
                 {
                     Marshal.WriteInt16(result, 8);
                     Marshal.WriteIntPtr(result, 8, Marshal.StringToBSTR(text));
-                }
-                else if (value is int number)
-                {
-                    Marshal.WriteInt16(result, 3);
-                    Marshal.WriteInt32(result, 8, number);
-                }
-                else if (value is bool flag)
-                {
-                    Marshal.WriteInt16(result, 11);
-                    Marshal.WriteInt16(result, 8, (short)(flag ? -1 : 0));
                 }
                 else if (value != null)
                 {
