@@ -119,8 +119,6 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                     {
                         Marshal.ReleaseComObject(item);
                     }
-
-                    Marshal.ReleaseComObject(item);
                 }
             }
 
@@ -1154,6 +1152,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                 if (mailItem != null)
                 {
                     Marshal.ReleaseComObject(mailItem);
+                    mailItem = null;
                 }
             }
             catch (Exception ex)
@@ -1887,7 +1886,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
 
         private void OnCost(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
         {
-            OnCost(FileSource.MainListView);
+            OnCost(sender == rCostRibbonButton ? FileSource.MailWindow : FileSource.MainListView);
         }
 
         private void OnCost(FileSource fileSource)
@@ -2047,6 +2046,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                                     {
                                         var conversationPropertyReferences = CMS.Ui.Office.AddIns.MailItemUtil.ReadConversationProperties(ids[0]);
                                         Marshal.ReleaseComObject(mailItem);
+                                        mailItem = null;
                                         SetMailFiledProperty(entryId, conversationPropertyReferences["MailInfoRef"]);
                                     }
                                 }

@@ -45,7 +45,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
                 fixture.SetSetting("cms.outlook.autofile.incoming", autofile);
                 try
                 {
-                    var mail = session.DeliverFromSmith("Exchange date", $"Friday suits.\r\n[EVOLVE:{EvolveFixture.SmithConversation}]");
+                    var mail = session.Outlook.Deliver("John Smith", "john.smith@example.com", "Exchange date", $"Friday suits.\r\n[EVOLVE:{EvolveFixture.SmithConversation}]", "image.png", "image.png");
                     session.Outlook.EndSync();
                     var store = new SyncItems();
                     Assert.True(AddInSession.Pump(() =>
@@ -56,6 +56,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
 
                     Assert.DoesNotContain(store.Items, i => i.EntryID == mail.EntryID);
                     Assert.Equal(filed, Directory.Exists(SequenceFolder(mail)));
+                    Assert.Equal(filed, File.Exists(Path.Combine(SequenceFolder(mail), "image (2).png")));
                     Assert.Equal(filed, mail.UserProperties.ContainsKey("Evolve"));
                 }
                 finally

@@ -89,6 +89,21 @@ namespace CMSOfficeOutlookUniversalAddInLibrary.Tests
         }
 
         [Fact]
+        public void CostInTheMailReadWindowCostsTheOpenMailNotTheSelection()
+        {
+            using (var session = new AddInSession())
+            {
+                var opened = session.DeliverFromSmith("Offer", "See the offer.");
+                session.Outlook.Select(session.Outlook.Deliver("Jane Doe", "jane.doe@example.com", "Hello", "Hello."));
+                session.Outlook.Open(opened);
+                var before = fixture.Evolve.TimeEntries.Count;
+                session.Click("Cost", ADXRibbons.msrOutlookMailRead);
+
+                Assert.Equal("Reviewing email from John Smith", fixture.Evolve.TimeEntries.Skip(before).Single().Narration);
+            }
+        }
+
+        [Fact]
         public void StopwatchOfASelectedMailPausesWhileAnotherIsSelected()
         {
             using (var session = new AddInSession())

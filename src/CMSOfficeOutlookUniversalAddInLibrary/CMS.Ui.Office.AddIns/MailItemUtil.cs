@@ -102,6 +102,13 @@ namespace CMS.Ui.Office.AddIns
             {
                 var attachment = attachments[i];
                 var file = Path.Combine(folder, GetValidFileName(folder.Length, attachment.FileName));
+                for (var copy = 2; File.Exists(file); copy++)
+                {
+                    var suffix = string.Format(" ({0})", copy);
+                    var name = GetValidFileName(folder.Length + suffix.Length, attachment.FileName);
+                    file = Path.Combine(folder, Path.GetFileNameWithoutExtension(name) + suffix + Path.GetExtension(name));
+                }
+
                 attachment.SaveAsFile(file);
                 files.Add(file);
                 Marshal.ReleaseComObject(attachment);
