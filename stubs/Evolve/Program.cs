@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Xml.Linq;
 using CMS.Ui.Office.AddIns;
 using CMSOfficeBridgeLibrary;
@@ -48,6 +49,8 @@ namespace Evolve
         {
             var host = new ServiceHost(this);
             host.AddServiceEndpoint(typeof(IOfficeOutlookBridge), new NetTcpBinding(SecurityMode.None), OutlookBridgeProxy.Address);
+            // one session at a time: Mono's listener can lose a connection accepted while the last session still closes
+            host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentSessions = 1 });
             host.Open();
             WriteConfiguration();
             return host;
