@@ -569,7 +569,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
             this.rCostRibbonButton.ImageTransparentColor = System.Drawing.Color.Transparent;
             this.rCostRibbonButton.Ribbons = AddinExpress.MSO.ADXRibbons.msrOutlookMailRead;
             this.rCostRibbonButton.Size = AddinExpress.MSO.ADXRibbonXControlSize.Large;
-            this.rCostRibbonButton.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.OnCost);
+            this.rCostRibbonButton.OnClick += new AddinExpress.MSO.ADXRibbonOnAction_EventHandler(this.OnCostMailReadEmail);
 
             this.emailQueueTimer.Enabled = true;
             this.emailQueueTimer.Interval = 30000;
@@ -1884,9 +1884,14 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
             }
         }
 
+        private void OnCostMailReadEmail(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
+        {
+            OnCost(FileSource.MailWindow);
+        }
+
         private void OnCost(object sender, AddinExpress.MSO.IRibbonControl control, bool pressed)
         {
-            OnCost(sender == rCostRibbonButton ? FileSource.MailWindow : FileSource.MainListView);
+            OnCost(FileSource.MainListView);
         }
 
         private void OnCost(FileSource fileSource)
