@@ -842,15 +842,15 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                 {
                     if (doCost)
                     {
-                        var secondsOpen = (int)(costObject.OpenedDuration.Value.TotalMinutes / 6);
+                        var units = (int)(costObject.OpenedDuration.Value.TotalMinutes / 6);
                         if (int.TryParse(proxy.GetConfigValue("cms.outlook.unit.cap.units"), out var cap) && cap > 0)
                         {
-                            if (secondsOpen > cap)
+                            if (units > cap)
                             {
                                 var enabled = false;
                                 if (bool.TryParse(proxy.GetConfigValue("cms.outlook.unit.cap.enabled"), out enabled) && enabled)
                                 {
-                                    if (MessageBox.Show($"Please note, the number of units is going to be automatically reduced from {secondsOpen} to {cap}.\nDo you agree?", "Cost On Send", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
+                                    if (MessageBox.Show($"Please note, the number of units is going to be automatically reduced from {units} to {cap}.\nDo you agree?", "Cost On Send", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                                     {
                                         costObject.OpenedDuration = TimeSpan.FromMinutes(cap * 6);
                                     }
@@ -1328,11 +1328,11 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                 {
                     if (File.Exists(file))
                     {
-                        var folder2 = Path.GetDirectoryName(file);
+                        var fileFolder = Path.GetDirectoryName(file);
                         File.Delete(file);
-                        if (Directory.Exists(folder2))
+                        if (Directory.Exists(fileFolder))
                         {
-                            Directory.Delete(folder2, true);
+                            Directory.Delete(fileFolder, true);
                         }
                     }
                 }
@@ -1363,11 +1363,11 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                 {
                     if (File.Exists(file))
                     {
-                        var folder2 = Path.GetDirectoryName(file);
+                        var fileFolder = Path.GetDirectoryName(file);
                         File.Delete(file);
-                        if (Directory.Exists(folder2))
+                        if (Directory.Exists(fileFolder))
                         {
-                            Directory.Delete(folder2, true);
+                            Directory.Delete(fileFolder, true);
                         }
                     }
                 }
@@ -1588,8 +1588,8 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                 int searchAddressToUse = 8;
                 Int32.TryParse(GetConfigValue("cms.outlook.default.search.count"), out searchAddressToUse);
 
-                int searchResultType = 2;
-                Int32.TryParse(GetConfigValue("cms.outlook.default.search.result.count"), out searchResultType);
+                int searchResultCount = 2;
+                Int32.TryParse(GetConfigValue("cms.outlook.default.search.result.count"), out searchResultCount);
 
                 bool ignoreConversation = false;
                 bool.TryParse(GetConfigValue("cms.outlook.default.search.ignoreconversation"), out ignoreConversation);
@@ -2014,8 +2014,8 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
         {
             try
             {
-                var autoreadmail = false;
-                bool.TryParse(GetConfigValue("cms.outlook.checkfiled"), out autoreadmail);
+                var checkFiled = false;
+                bool.TryParse(GetConfigValue("cms.outlook.checkfiled"), out checkFiled);
                 if (selection.Count > 0)
                 {
                     var itemObj = selection[1];
@@ -2039,9 +2039,9 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                                     var filedConversationId = new CMS.Ui.Office.AddIns.OutlookBridgeProxy().IsAlreadyFiled(ids, CMS.Ui.Office.AddIns.MailItemUtil.ToConversationSequenceId(mailItem));
                                     if (filedConversationId != Guid.Empty)
                                     {
-                                        var items = CMS.Ui.Office.AddIns.MailItemUtil.ReadConversationProperties(ids[0]);
+                                        var conversationProperties = CMS.Ui.Office.AddIns.MailItemUtil.ReadConversationProperties(ids[0]);
 
-                                        if (items != null && items.ContainsKey("MailInfoRef") && !string.IsNullOrEmpty(items["MailInfoRef"]))
+                                        if (conversationProperties != null && conversationProperties.ContainsKey("MailInfoRef") && !string.IsNullOrEmpty(conversationProperties["MailInfoRef"]))
                                         {
                                             entryId = mailItem.EntryID;
                                         }
