@@ -206,7 +206,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
             try
             {
                 emailQueueTimer.Stop();
-                var queueFolder = Path.Combine(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalravel", "EmailQueue"));
+                var queueFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Jalravel", "EmailQueue");
                 if (!Directory.Exists(queueFolder))
                 {
                     return;
@@ -295,10 +295,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                             CMSOfficeBridgeLibrary.AddInLogger.Logger.WarnFormat("EmailQueue: No email found for subject '{0}' and date {1}", subject, sentDate);
                             if (filedDate.HasValue)
                             {
-                                var fileDate = filedDate.Value;
-                                var now = DateTime.Now;
-                                var span = now - fileDate;
-                                if (span.TotalHours > 1)
+                                if ((DateTime.Now - filedDate.Value).TotalHours > 1)
                                 {
                                     TryDelete(file);
                                     CMSOfficeBridgeLibrary.AddInLogger.Logger.InfoFormat("EmailQueue: deleting file {0} as it has exceeded the search time of 1 hour", file);
@@ -1995,7 +1992,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
         {
             try
             {
-                explorer = (base.HostApplication as Microsoft.Office.Interop.Outlook._Application).ActiveExplorer();
+                explorer = OutlookApp.ActiveExplorer();
                 var currentExplorer = explorer as Microsoft.Office.Interop.Outlook.Explorer;
                 if (currentExplorer != null)
                 {
@@ -2027,7 +2024,7 @@ namespace CMSOfficeOutlookUniversalAddInLibrary
                         {
                             if (mailItem.EntryID != null)
                             {
-                                this.StartStopWatchForID((itemObj as Microsoft.Office.Interop.Outlook.MailItem).EntryID);
+                                this.StartStopWatchForID(mailItem.EntryID);
                             }
 
                             if (mailItem.ItemProperties != null)
